@@ -478,7 +478,7 @@ namespace Illumination
 						// the data being loaded.
 						int numb = Convert.ToInt32(dataStrings[2, 2]);
 
-						string[,] dataStrings2 = new string[numb + 4, 11];
+						string[,] dataStrings2 = new string[numb + 4, 12];
 
 						for (int l = 0; l < numb + 3; l++)
 						{
@@ -488,8 +488,9 @@ namespace Illumination
 							int c = 0;
 							foreach (string s in row) //string型の配列を順次読み込む
 							{
+								// 行末のタブの後の空欄は列11に入れ、列10を上書きしない
 								dataStrings2[l, c] = s;
-								if (c < 10)
+								if (c < 11)
 								{
 									c += 1;
 								}
