@@ -482,9 +482,12 @@ namespace Illumination
 
 						for (int l = 0; l < numb + 3; l++)
 						{
-							// ReadFields returns null at end of file, and this loop has no null
-							// check, unlike the header loop above.
+							// ReadFields returns null at end of file: the rows left stay empty.
 							string[] row = dataParser.ReadFields(); //1行読み込む
+							if (row == null) //ファイル末尾
+							{
+								break;
+							}
 							int c = 0;
 							foreach (string s in row) //string型の配列を順次読み込む
 							{
