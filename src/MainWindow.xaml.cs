@@ -6,9 +6,9 @@ namespace Illumination
 	using Microsoft.VisualBasic.FileIO;
 	using System.IO;
 
-	///------------<summary>
-	///------------Interaction logic for MainWindow.xaml
-	///------------</summary>
+	/// <summary>
+	/// Interaction logic for MainWindow.xaml
+	/// </summary>
 	public partial class MainWindow : System.Windows.Window
 	{
 		private double[,] N;
