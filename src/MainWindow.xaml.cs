@@ -564,11 +564,10 @@ namespace Illumination
 			}
 
 			//光線出力配列指定書
-			double RN = n;
 			// The first pass only counts rays, so these arrays fit exactly. Index 0 is unused,
 			// because storing starts at n = 1.
-			RU0 = new double[(int)RN + 2];
-			RV0 = new double[(int)RN + 2];
+			RU0 = new double[n + 2];
+			RV0 = new double[n + 2];
 
 			//アーク座標計算と光線出力
 			n = 0;
